@@ -345,9 +345,10 @@ namespace FistVR
 
     public class IRLight : Behaviour
     {
-        public bool IsLightOn { get; private set; }
-
-        public void SetLight(bool on) { IsLightOn = on; }
+        /// <summary>
+        /// Switches the game's IR light source; nothing renders here.
+        /// </summary>
+        public void SetLight(bool on) { }
     }
 
     /// <summary>

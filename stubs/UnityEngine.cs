@@ -251,24 +251,27 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            foreach (string message in new[] { "Start", "Update", "LateUpdate" })
+            // Start runs once, before a component's first Update.
+            ForEachLive(c =>
             {
-                foreach (GameObject go in GameObject.s_all.ToArray())
+                if (c.m_started) return;
+                c.m_started = true;
+                c.SendMessageToSelf("Start");
+            });
+            ForEachLive(c => { if (c.m_started) c.SendMessageToSelf("Update"); });
+            ForEachLive(c => { if (c.m_started) c.SendMessageToSelf("LateUpdate"); });
+        }
+
+        /// <summary>
+        /// Visits enabled components of active objects; one destroyed earlier in the pass is skipped.
+        /// </summary>
+        private static void ForEachLive(Action<Component> action)
+        {
+            foreach (GameObject go in GameObject.s_all.ToArray())
+            {
+                foreach (Component c in go.m_components.ToArray())
                 {
-                    foreach (Component c in go.m_components.ToArray())
-                    {
-                        if (!c.IsLiveBehaviour() || !go.m_components.Contains(c)) continue;
-                        if (message == "Start")
-                        {
-                            if (c.m_started) continue;
-                            c.m_started = true;
-                        }
-                        else if (!c.m_started)
-                        {
-                            continue;
-                        }
-                        c.SendMessageToSelf(message);
-                    }
+                    if (c.IsLiveBehaviour() && go.m_components.Contains(c)) action(c);
                 }
             }
         }

@@ -80,13 +80,22 @@ public class RpmCalculatorTests : HostTest
             c => c.ClosedBolt.Speed_Forward = 0f,
             c => c.ClosedBolt.SpringStiffness = 0f
         };
+        AssertEachFaultIsRejected(faults, c => c.Calculate(), c => c.Result_RPM, (c, v) => c.Result_RPM = v);
+    }
+
+    /// <summary>
+    /// Each fault, on a fresh calculator, logs an error and leaves the result as it was.
+    /// </summary>
+    private static void AssertEachFaultIsRejected(Action<RPMCalculator>[] faults, Action<RPMCalculator> run,
+        Func<RPMCalculator, float> result, Action<RPMCalculator, float> setResult)
+    {
         foreach (Action<RPMCalculator> fault in faults)
         {
             RPMCalculator calc = Calculator("closed");
-            calc.Result_RPM = 123f;
+            setResult(calc, 123f);
             fault(calc);
-            Assert.Contains("[Error] [RPMCalculator]", Console(calc.Calculate));
-            Assert.Equal(123f, calc.Result_RPM);
+            Assert.Contains("[Error] [RPMCalculator]", Console(() => run(calc)));
+            Assert.Equal(123f, result(calc));
         }
     }
 
@@ -114,13 +123,7 @@ public class RpmCalculatorTests : HostTest
             c => c.ClosedBolt.Point_Bolt_Rear = Point(0f),
             c => c.Reverse_DesiredRPM = 100000f
         };
-        foreach (Action<RPMCalculator> fault in faults)
-        {
-            RPMCalculator calc = Calculator("closed");
-            calc.Reverse_Result_SpringStiffness = 7f;
-            fault(calc);
-            Assert.Contains("[Error] [RPMCalculator]", Console(calc.ReverseCalculate));
-            Assert.Equal(7f, calc.Reverse_Result_SpringStiffness);
-        }
+        AssertEachFaultIsRejected(faults, c => c.ReverseCalculate(), c => c.Reverse_Result_SpringStiffness,
+            (c, v) => c.Reverse_Result_SpringStiffness = v);
     }
 }
