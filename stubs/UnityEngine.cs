@@ -75,6 +75,9 @@ namespace UnityEngine
             List<GameObject> subtree = new List<GameObject>();
             transform.CollectObjects(subtree);
             List<bool> before = subtree.ConvertAll(g => g.activeInHierarchy);
+            // Read before the flag flips: afterwards no behaviour below this object reads as live.
+            List<Component> wasLive = new List<Component>();
+            foreach (GameObject g in subtree) wasLive.AddRange(g.m_components.FindAll(c => c.IsLiveBehaviour()));
             m_activeSelf = value;
             for (int i = 0; i < subtree.Count; i++)
             {
@@ -82,7 +85,7 @@ namespace UnityEngine
                 foreach (Component c in subtree[i].m_components.ToArray())
                 {
                     if (value) c.WakeIfNeeded();
-                    else if (c.IsLiveBehaviour()) c.SendMessageToSelf("OnDisable");
+                    else if (wasLive.Contains(c)) c.SendMessageToSelf("OnDisable");
                 }
             }
         }

@@ -45,4 +45,12 @@ public abstract class HostTest : IDisposable
         }
         return captured.ToString();
     }
+
+    /// <summary>
+    /// How many times text stands in what the scripts printed.
+    /// </summary>
+    protected static int Count(string log, string text)
+    {
+        return log.Split(text).Length - 1;
+    }
 }

@@ -86,7 +86,7 @@ public class ScopeTests : HostTest
     }
 
     [Fact]
-    public void PackHumsOnlyWhileItsScopeIsPoweredAndCharged()
+    public void PackHumsOnlyWhileItsScopeIsPoweredAndChargedAndDetachDropsTheTether()
     {
         Prefabs.Scope s = SpawnScope();
         Prefabs.BatteryPack b = SpawnPack(0.5f);
@@ -95,9 +95,13 @@ public class ScopeTests : HostTest
         s.Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeOnly);
         Frames(5);
         Assert.True(b.Hum.isPlaying);
+        Assert.True(s.PScope.enabled);
         s.Controller.OnDetach();
         Assert.False(b.Hum.isPlaying);
+        Assert.False(Tethered(b));
+        Assert.False(s.PScope.enabled);
         s.Controller.OnAttach();
+        Assert.True(Tethered(b));
         Frames(5);
         Assert.True(b.Hum.isPlaying);
         b.Pack.DrainCharge(1000f);
@@ -129,12 +133,12 @@ public class ScopeTests : HostTest
         Prefabs.Scope s = SpawnScope();
         s.Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeAndIR);
         SpawnPack(0.5f);
-        Frames(80);
+        Assert.Equal(1, Count(Console(() => Frames(80)), "TubePowerOn"));
         Assert.True(s.Spotlight.gameObject.activeSelf);
         Assert.True(s.SpotlightIR.enabled);
 
         s.Controller.SetPowerMode(VampirScopeController.VampirPowerMode.Off);
-        Frames(20);
+        Assert.Equal(1, Count(Console(() => Frames(20)), "TubePowerOff"));
         Assert.Equal(0.5f, Tube(), 3);
         Assert.True(s.PScope.enabled);
         Assert.False(s.Spotlight.gameObject.activeSelf);
@@ -148,9 +152,11 @@ public class ScopeTests : HostTest
     [Fact]
     public void PowerNeedsAPackUnlessNotRequiredAndLowBatteryDims()
     {
-        SpawnScope().Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeOnly);
+        SpawnScope().Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeAndIR);
         Frames(20);
         Assert.False(m_scope.PScope.enabled);
+        Assert.False(m_scope.Spotlight.gameObject.activeSelf);
+        Assert.False(m_scope.SpotlightIR.enabled);
         EngineLoop.Clear();
 
         SpawnScope(requirePack: false).Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeOnly);
@@ -159,10 +165,23 @@ public class ScopeTests : HostTest
         EngineLoop.Clear();
 
         SpawnScope().Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeOnly);
-        SpawnPack(0.5f, charge: 5f);
+        // Almost no drain, so only the flicker moves the gain from frame to frame.
+        m_scope.Controller.TubeDrainPerSecond = 0.0001f;
+        Prefabs.BatteryPack low = SpawnPack(0.5f, charge: 5f);
         Frames(80);
         Assert.True(m_scope.PScope.enabled);
-        Assert.InRange(m_scope.PScope.nightVisionManualGainFactor, 0.01f, 0.6f);
+        float lowest = 1f;
+        float highest = 0f;
+        for (int i = 0; i < 10; i++)
+        {
+            Frames(1);
+            float gain = m_scope.PScope.nightVisionManualGainFactor;
+            float dimmed = Tube() * Mathf.Lerp(0.35f, 1f, low.Pack.GetChargeNormalized() / 0.15f);
+            Assert.InRange(gain, dimmed * 0.75f - 0.0001f, dimmed + 0.0001f);
+            lowest = Mathf.Min(lowest, gain);
+            highest = Mathf.Max(highest, gain);
+        }
+        Assert.True(highest - lowest > 0.005f);
     }
 
     [Fact]
@@ -203,11 +222,14 @@ public class ScopeTests : HostTest
     }
 
     [Fact]
-    public void WornPackTakesOverAndAClaimedPackIsNotShared()
+    public void ChargedThenWornPackWinsAClaimedPackIsNotSharedAndPuttingAScopeAwayFreesIt()
     {
-        SpawnScope();
+        SpawnScope().Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeAndIR);
+        Prefabs.BatteryPack dead = SpawnPack(0.1f, charge: 0f);
         Prefabs.BatteryPack ground = SpawnPack(0.3f);
         Frames(1);
+        Assert.True(Tethered(ground));
+        Assert.False(Tethered(dead));
         Prefabs.BatteryPack worn = SpawnPack(1.2f, worn: true);
         Frames(1);
         Assert.True(Tethered(worn));
@@ -218,19 +240,13 @@ public class ScopeTests : HostTest
         Frames(1);
         Assert.True(worn.Pack.IsTetheredToOther(second.Controller));
         Assert.False(worn.Pack.IsTetheredToOther(first.Controller));
-    }
+        Assert.True(Tethered(ground));
+        Assert.False(ground.Pack.IsTetheredToOther(second.Controller));
 
-    [Fact]
-    public void DetachDropsTheTetherAndAttachRetethersAtOnce()
-    {
-        Prefabs.Scope s = SpawnScope();
-        s.Controller.SetPowerMode(VampirScopeController.VampirPowerMode.TubeOnly);
-        Prefabs.BatteryPack b = SpawnPack(0.5f);
-        Frames(80);
-        s.Controller.OnDetach();
-        Assert.False(Tethered(b));
-        Assert.False(s.PScope.enabled);
-        s.Controller.OnAttach();
-        Assert.True(Tethered(b));
+        first.Root.SetActive(false);
+        Assert.False(Tethered(worn));
+        Frames(1);
+        Assert.True(Tethered(worn));
+        Assert.False(worn.Pack.IsTetheredToOther(second.Controller));
     }
 }
