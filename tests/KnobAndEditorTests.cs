@@ -18,13 +18,23 @@ public class KnobTests : HostTest
     /// <summary>
     /// Grabs the knob and turns the hand's right vector about the knob's up axis.
     /// </summary>
-    private void Twist(Prefabs.Scope s, float degrees)
+    /// <returns>What the knob printed: its click sound and the hand's buzz.</returns>
+    private string Twist(Prefabs.Scope s, float degrees)
     {
-        m_hand.Input.FilteredRight = Vector3.right;
-        s.Knob.BeginInteraction(m_hand);
-        m_hand.Input.FilteredRight = Quaternion.Euler(0f, degrees, 0f) * Vector3.right;
-        s.Knob.UpdateInteraction(m_hand);
-        s.Knob.EndInteraction(m_hand);
+        return Console(() =>
+        {
+            m_hand.Input.FilteredRight = Vector3.right;
+            s.Knob.BeginInteraction(m_hand);
+            m_hand.Input.FilteredRight = Quaternion.Euler(0f, degrees, 0f) * Vector3.right;
+            s.Knob.UpdateInteraction(m_hand);
+            s.Knob.EndInteraction(m_hand);
+        });
+    }
+
+    private static void AssertFeedback(string log, int times)
+    {
+        Assert.Equal(times, Count(log, "KnobClick"));
+        Assert.Equal(times, Count(log, "buzz"));
     }
 
     private static int Mode(Prefabs.Scope s)
@@ -41,16 +51,19 @@ public class KnobTests : HostTest
         Assert.True(s.Knob.IsInteractable());
 
         int[] cycle = new int[4];
+        cycle[0] = Mode(s);
+        string taps = "";
         for (int i = 1; i < 4; i++)
         {
-            s.Knob.SimpleInteraction(m_hand);
+            taps += Console(() => s.Knob.SimpleInteraction(m_hand));
             cycle[i] = Mode(s);
         }
         Assert.Equal(new[] { 0, 1, 2, 0 }, cycle);
+        AssertFeedback(taps, 3);
 
-        Twist(s, -35f);
+        AssertFeedback(Twist(s, -35f), 1);
         Assert.Equal(1, Mode(s));
-        Twist(s, 35f);
+        AssertFeedback(Twist(s, 35f), 1);
         Assert.Equal(0, Mode(s));
         Twist(s, -25f);
         Assert.Equal(0, Mode(s));
@@ -62,7 +75,7 @@ public class KnobTests : HostTest
     public void TwistClampsAtTheEndsUnlessLoopingAndHoldingMakesItInteractable()
     {
         Prefabs.Scope clamped = SpawnScope(false);
-        Twist(clamped, 35f);
+        AssertFeedback(Twist(clamped, 35f), 0);
         Assert.Equal(0, Mode(clamped));
         Prefabs.Scope looping = SpawnScope(true);
         Twist(looping, 35f);

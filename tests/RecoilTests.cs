@@ -43,6 +43,9 @@ public class RecoilTests : HostTest
 
         GM.CurrentSceneSettings.OnShotFired(g.Receiver);
         Assert.Equal(-0.05f, slide.Piece.localPosition.z, 4);
+        // Capped at full travel, it is back at rest after 1/ReturnSpeed, as a strength-1 part is.
+        Frames(10);
+        Assert.Equal(0f, slide.Piece.localPosition.z, 4);
 
         PartRecoilImpulse loose = Prefabs.NewRoot("Loose").AddComponent<PartRecoilImpulse>();
         string log = Console(() =>

@@ -20,13 +20,17 @@ public class SafetyHandleTests : HostTest
         return g;
     }
 
-    private void HoverTap(Prefabs.OpenBoltGun g)
+    /// <summary>
+    /// A hovering hand taps the trigger; alsoThisFrame runs in the frame the tap is seen.
+    /// </summary>
+    private void HoverTap(Prefabs.OpenBoltGun g, Action alsoThisFrame = null)
     {
         g.Bolt.IsHovered = true;
         m_hand.ClosestPossibleInteractable = g.Bolt;
         g.Bolt.Poke(m_hand);
         m_hand.Input.TriggerDown = true;
         Frames(1);
+        if (alsoThisFrame != null) alsoThisFrame();
         m_hand.Input.TriggerDown = false;
         g.Bolt.IsHovered = false;
         Frames(1);
@@ -93,12 +97,8 @@ public class SafetyHandleTests : HostTest
     public void TwoInputsInOneFrameToggleOnce()
     {
         Prefabs.OpenBoltGun g = Spawn(0f);
-        Grab(g, Vector3.zero, trigger: true);
-        g.Bolt.SimpleInteraction(m_hand);
+        HoverTap(g, () => Grab(g, Vector3.zero, trigger: true, holdFrames: 0));
         Assert.True(g.Bolt.IsSafetyEngaged);
-        Frames(1);
-        g.Bolt.SimpleInteraction(m_hand);
-        Assert.False(g.Bolt.IsSafetyEngaged);
     }
 
     [Fact]
@@ -152,7 +152,7 @@ public class SafetyHandleTests : HostTest
         Assert.Equal(0f, g.Bolt.transform.localPosition.z, 4);
         g.Bolt.EndInteraction(m_hand);
 
-        g.Bolt.SimpleInteraction(m_hand);
+        Grab(g, Vector3.zero, trigger: true);
         Assert.True(g.Receiver.HasTriggerButton);
         Assert.True(g.Bolt.FiringPinStrikes);
         Assert.Same(g.PointRear, g.Bolt.Point_Bolt_Rear);
@@ -169,7 +169,9 @@ public class SafetyHandleTests : HostTest
         Assert.True(g.Bolt.IsSafetyEngaged);
         Assert.False(g.Receiver.HasTriggerButton);
 
-        string log = Console(() => Spawn(0f, b => b.Receiver = null));
+        Prefabs.OpenBoltGun loose = null;
+        string log = Console(() => loose = Spawn(0f, b => b.Receiver = null));
         Assert.Contains("[Error] [OpenBoltSafetyHandle] Mandatory Receiver", log);
+        Assert.False(loose.Bolt.enabled);
     }
 }
