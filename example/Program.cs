@@ -112,7 +112,7 @@ public static class Program
         scope.Knob.SimpleInteraction(left);
         Say("knob tapped", ScopeState(scope, pack));
         scope.Knob.BeginInteraction(left);
-        left.Input.FilteredRight = Quaternion.Euler(0f, -35f, 0f) * left.Input.FilteredRight;
+        left.Input.FilteredRight = Quaternion.Euler(0f, 35f, 0f) * left.Input.FilteredRight;
         scope.Knob.UpdateInteraction(left);
         scope.Knob.EndInteraction(left);
         Say("knob twisted 35 degrees", ScopeState(scope, pack));

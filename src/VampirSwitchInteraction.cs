@@ -144,12 +144,13 @@ public class VampirSwitchInteraction : FVRInteractiveObject
             // The stored vector is projected again so the measurement stays in the current plane
             // if the knob itself has turned. Atan2 of the up-axis dot with the cross product (sine
             // term) over the plain dot (cosine term) gives a signed angle in (-180, 180] degrees:
-            // a 10 degree twist one way yields +10 and the opposite twist -10.
+            // the cross runs from the last vector to the current one, so a 10 degree twist about
+            // +Y yields +10, the same sense as the detent angles, and the opposite twist -10.
             Vector3 lastHandRightProjected = Vector3.ProjectOnPlane(m_lastHandRight, transform.up);
 
             // Calculate signed angle difference around the transform.up axis to capture wrist twisting (pronation/supination)
             float signedAngle = Mathf.Atan2(
-                Vector3.Dot(transform.up, Vector3.Cross(currentHandRight, lastHandRightProjected)),
+                Vector3.Dot(transform.up, Vector3.Cross(lastHandRightProjected, currentHandRight)),
                 Vector3.Dot(currentHandRight, lastHandRightProjected)) * Mathf.Rad2Deg;
 
             // A negative setting flips which twist direction counts as positive; only its

@@ -61,11 +61,12 @@ public class KnobTests : HostTest
         Assert.Equal(new[] { 0, 1, 2, 0 }, cycle);
         AssertFeedback(taps, 3);
 
-        AssertFeedback(Twist(s, -35f), 1);
-        Assert.Equal(1, Mode(s));
+        // A twist about +Y steps up and the opposite steps down, so the mesh turns with the hand.
         AssertFeedback(Twist(s, 35f), 1);
+        Assert.Equal(1, Mode(s));
+        AssertFeedback(Twist(s, -35f), 1);
         Assert.Equal(0, Mode(s));
-        Twist(s, -25f);
+        Twist(s, 25f);
         Assert.Equal(0, Mode(s));
         Frames(10);
         Assert.Equal(330f, s.KnobMesh.localEulerAngles.y, 2);
@@ -75,10 +76,10 @@ public class KnobTests : HostTest
     public void TwistClampsAtTheEndsUnlessLoopingAndHoldingMakesItInteractable()
     {
         Prefabs.Scope clamped = SpawnScope(false);
-        AssertFeedback(Twist(clamped, 35f), 0);
+        AssertFeedback(Twist(clamped, -35f), 0);
         Assert.Equal(0, Mode(clamped));
         Prefabs.Scope looping = SpawnScope(true);
-        Twist(looping, 35f);
+        Twist(looping, -35f);
         Assert.Equal(2, Mode(looping));
 
         looping.Attachment.BeginInteraction(m_hand);
