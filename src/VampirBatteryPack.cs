@@ -340,7 +340,7 @@ public class VampirBatteryPack : FVRPhysicalObject
 			// volume and pitch 1.
 			if (HumLoopAudio != null && HumLoopAudio.Clips != null && HumLoopAudio.Clips.Count > 0)
 			{
-				AudioClip clip = (AudioClip)HumLoopAudio.Clips[Random.Range(0, HumLoopAudio.Clips.Count)];
+				AudioClip clip = HumLoopAudio.Clips[Random.Range(0, HumLoopAudio.Clips.Count)];
 				if (clip != null)
 				{
 					HumAudioSource.clip = clip;
