@@ -91,7 +91,7 @@ public class VampirSwitchInteraction : FVRInteractiveObject
         }
 
         // Interactable if the attached optic receiver is seated on a mount or gripped
-        bool optionActive = Controller.Attachment != null && 
+        bool opticActive = Controller.Attachment != null && 
             (Controller.Attachment.curMount != null || Controller.Attachment.IsHeld);
 
         // Or if the delegated fallback optic is gripped in hand
@@ -99,7 +99,7 @@ public class VampirSwitchInteraction : FVRInteractiveObject
 
         // Either condition is enough: the scope seated on a mount or held directly, or the
         // fallback firearm held.
-        return optionActive || fallbackActive;
+        return opticActive || fallbackActive;
     }
 
     public override void SimpleInteraction(FVRViveHand hand)
