@@ -41,12 +41,11 @@ public class RPMCalculator : MonoBehaviour
     public float Reverse_Result_SpeedRearward;
     public float Reverse_Result_SpringStiffness;
 
-    //Declaring variables for the reverse calculator
-    private float m_zForward;
     /// <summary>
     /// These cached values are filled only by TryReadFields. Every simulation reads them rather
     /// than the component, so a read must come first.
     /// </summary>
+    private float m_zForward;
     private float m_zRear;
     private float m_speedRearward;
     private float m_speedForward;
@@ -75,7 +74,7 @@ public class RPMCalculator : MonoBehaviour
     // Main Function
     // ===============================================
     /// <summary>
-    /// Calculates the cyckeTimeMS and RPM based on the current values plugged in on the bugee
+    /// Calculates the cycle time and RPM based on the current values plugged in on the bugee
     /// </summary>
     [ContextMenu("Calculate RPM")]
     public void Calculate()
@@ -139,14 +138,13 @@ public class RPMCalculator : MonoBehaviour
 
         // Split the total cycle time between rearward and forward strokes
         float rearwardTime = totalCycleTime * (Reverse_RearwardSplitPercent / 100f);
-        // The rearward speed is travel over rearward time, negated because the simulation moves
-        // toward the lower-z rear point. With 0.07 of travel over 0.035 s, that gives -2.
         float forwardTime = totalCycleTime * (1f - Reverse_RearwardSplitPercent / 100f);
 
         // Distance the bolt must travel
         float travelDistance = Mathf.Abs(m_zForward - m_zRear);
 
-        //Speed we need to go rearward while being confined
+        // The rearward speed is travel over rearward time, negated because the simulation moves
+        // toward the lower-z rear point. With 0.07 of travel over 0.035 s, that gives -2.
         float speedRearward = -(travelDistance / rearwardTime);
 
         // Solve SpringStiffness to land the forward stroke in forwardTime at Reverse_DesiredSpeedForward.
